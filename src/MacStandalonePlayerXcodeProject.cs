@@ -71,18 +71,18 @@ public static class MacStandalonePlayerXcodeProject
         if( plugins.Any() )
         {
             var relativePathFromProjectFileToPlugins = (NPath)(safeProductName + "/Plugins");
-            var copyTarget = pbxProject.AddCopyFilesBuildPhase(
+            var copyPhase = pbxProject.AddCopyFilesBuildPhase(
                 main, "CopyPlugIns", "", "13");
             foreach (var plugin in plugins)
             {
                 // Plugins are referenced by file name under the product's Plugins folder, so two
                 // plugins with the same file name map to the same path.
                 var path = $"{relativePathFromProjectFileToPlugins}/{plugin.FileName}";
-                var pluginTarget = pbxProject.AddFile( path, path, PBXSourceTree.Source );
-                pbxProject.AddFileToBuildSection(main, copyTarget, pluginTarget);
+                var fileRef = pbxProject.AddFile( path, path, PBXSourceTree.Source );
+                pbxProject.AddFileToBuildSection(main, copyPhase, fileRef);
                 // Each plugin is code-signed when copied so the signed bundle stays valid with it
                 // embedded.
-                pbxProject.SetCodeSignOnCopy(main, pluginTarget, true);
+                pbxProject.SetCodeSignOnCopy(main, fileRef, true);
             }
         }
 
